@@ -177,6 +177,7 @@ namespace RenlaBex
             // Read once here on the window's thread. Every job reads it again before relying on
             // it.
             this.ourRegistrations = FindOurRegistrations();
+            UninstallButton.IsEnabled = (this.ourRegistrations.Count > 0);
 
         }
 
