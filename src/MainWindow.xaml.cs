@@ -829,7 +829,7 @@ namespace RenlaBex
 
         private void CheckDiskSpace()
         {
-            string driveLetter = System.IO.Path.GetPathRoot(LocalAppDataFolder());
+            string driveLetter = Path.GetPathRoot(LocalAppDataFolder());
             DriveInfo drive = new DriveInfo(driveLetter);
             // Shown in whole megabytes, rounded down, but the pass or fail test uses bytes.
             // 10,485,760 bytes shows 10 MB and passes. 10,485,759 bytes shows 9 MB and fails.
